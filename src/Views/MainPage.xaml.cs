@@ -1,0 +1,23 @@
+using CarInfo.Effects;
+using Prism;
+using Prism.Navigation;
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+
+namespace CarInfo.Views
+{
+    public partial class MainPage : ContentPage
+    {
+        public MainPage(INavigationService navigationService)
+        {
+            InitializeComponent();
+        }
+
+        protected override void OnAppearing()
+        {
+            base.OnAppearing();
+            StatusBarEffect.SetBackgroundColor((Color)((Application)PrismApplicationBase.Current).Resources["ThemeColor"]);
+            Effects.Add(new StatusBarEffect());
+        }
+    }
+}
