@@ -4,7 +4,6 @@ using AngleSharp.Html.Dom;
 using CarInfo.Converters;
 using CarInfo.Extensions;
 using CarInfo.Models;
-using CarInfo.Services;
 using CarInfo.ViewModels;
 using Plugin.Connectivity;
 using System;
@@ -46,7 +45,7 @@ namespace CarInfo.Utils
                 if (!((offsetTime.Hours == 5) && (offsetTime.Minutes == 0))) {
                     return new Tuple<string, IEnumerable<Section>>(OutsideOfPakistanMsg, null);
                 }
-                if (input.verificationMode.Type== VerificationType.VehiclePlate)
+                if (input.verificationMode.Type== VerificationType.Vehicle)
                 {
                     switch (input.hub.Region)
                     {
