@@ -186,7 +186,7 @@ namespace CarInfo.Utils
                         HttpContent httpContent = new StringContent(string.Format("_SITE_TOKEN={0}&reg_no={1}&wheelers_type={2}", tokenInput.Value, input.regNumber, Convert.ToInt32(input.wheeler.Type)));
                         var requestString = uriBuilder.ToString();
                         httpClient.DefaultRequestHeaders.Referrer= new Uri("https://www.excise.gos.pk/vehicle/vehicle_view");
-                        var response = await httpClient.PostAsync(new Uri("https://www.excise.gos.pk/vehicle/vehicle_search"), httpContent);
+                        var response = await httpClient.PostAsync(new Uri(Utilities.SiteUrl("https://www.excise.gos.pk/vehicle/vehicle_search")), httpContent);
                         response.EnsureSuccessStatusCode();
 
                         var html = await response.Content.ReadAsStringAsync();
@@ -267,7 +267,7 @@ namespace CarInfo.Utils
             var handler = new HttpClientHandler();
             using (var httpClient = new HttpClient(handler))
             {
-                var uriBuilder = new UriBuilder("https://www.kpexcise.gov.pk/mvrecords/getmvr.php");
+                var uriBuilder = new UriBuilder(Utilities.SiteUrl("https://www.kpexcise.gov.pk/mvrecords/getmvr.php"));
                 uriBuilder.Query = "dname=" + input.district.Value + "&dtype=" + input.registrationMode.Value + "&reg_no=" + input.regNumber;
                 var requestString = uriBuilder.ToString();
                 httpClient.DefaultRequestHeaders.Referrer = new Uri("https://www.kpexcise.gov.pk/mvrecords/");
@@ -379,7 +379,7 @@ namespace CarInfo.Utils
                     parameters.Add(new KeyValuePair<string, string>("registrationDate", input.selectedDate.ToString("yyyy-MM-dd")));
                     var encodedContent = new FormUrlEncodedContent(parameters);
                     httpClient.DefaultRequestHeaders.Referrer = new Uri("http://58.65.128.82:8080/ovd/API_FOR_VEH_REG_DATA/VEHDATA.php");
-                    var response = await httpClient.PostAsync(new Uri("http://58.65.128.82:8080/ovd/API_FOR_VEH_REG_DATA/VEHDATA.php"), encodedContent);
+                    var response = await httpClient.PostAsync(new Uri(Utilities.SiteUrl("http://58.65.128.82:8080/ovd/API_FOR_VEH_REG_DATA/VEHDATA.php")), encodedContent);
                     response.EnsureSuccessStatusCode();
 
                     var html = await response.Content.ReadAsStringAsync();
@@ -455,7 +455,7 @@ namespace CarInfo.Utils
                     parameters.Add(new KeyValuePair<string, string>("RegistrationDate", input.selectedDate.ToString("dd.MM.yyyy")));
                     var encodedContent = new FormUrlEncodedContent(parameters);
                     httpClient.DefaultRequestHeaders.Referrer = new Uri("http://gbexcise.gov.pk/detailview.php");
-                    var response = await httpClient.PostAsync(new Uri("http://gbexcise.gov.pk/detailview.php"), encodedContent);
+                    var response = await httpClient.PostAsync(new Uri(Utilities.SiteUrl("http://gbexcise.gov.pk/detailview.php")), encodedContent);
                     response.EnsureSuccessStatusCode();
 
                     var html = await response.Content.ReadAsStringAsync();
@@ -538,7 +538,7 @@ namespace CarInfo.Utils
             if (string.IsNullOrEmpty(input.htmlSource))
             {
                 var config = Configuration.Default.WithDefaultLoader();
-                var address = "https://dlims.punjab.gov.pk/verify/";
+                var address = Utilities.SiteUrl("https://dlims.punjab.gov.pk/verify/");
                 var doc = await BrowsingContext.New(config).OpenAsync(address);
                 var cellSelector = "form";
                 var form = doc.GetElementsByTagName(cellSelector)[0] as IHtmlFormElement;
@@ -716,7 +716,7 @@ namespace CarInfo.Utils
                         parameters.Add(new KeyValuePair<string, string>("pass", input.regNumber));
                         var encodedContent = new FormUrlEncodedContent(parameters);
                         httpClient.DefaultRequestHeaders.Referrer = new Uri("https://ict.islamabadpolice.gov.pk:8081/veri/result_pasport.php");
-                        response = await httpClient.PostAsync(new Uri("https://ict.islamabadpolice.gov.pk:8081/veri/result_pasport.php"), encodedContent);
+                        response = await httpClient.PostAsync(new Uri(Utilities.SiteUrl("https://ict.islamabadpolice.gov.pk:8081/veri/result_pasport.php")), encodedContent);
                     }
                     else
                     {
@@ -724,7 +724,7 @@ namespace CarInfo.Utils
                         parameters.Add(new KeyValuePair<string, string>("cnic", input.regNumber));
                         var encodedContent = new FormUrlEncodedContent(parameters);
                         httpClient.DefaultRequestHeaders.Referrer = new Uri("https://ict.islamabadpolice.gov.pk:8081/veri/result.php");
-                        response = await httpClient.PostAsync(new Uri("https://ict.islamabadpolice.gov.pk:8081/veri/result.php"), encodedContent);
+                        response = await httpClient.PostAsync(new Uri(Utilities.SiteUrl("https://ict.islamabadpolice.gov.pk:8081/veri/result.php")), encodedContent);
                     }
 
                     response.EnsureSuccessStatusCode();
@@ -856,7 +856,7 @@ namespace CarInfo.Utils
                     parameters.Add(new KeyValuePair<string, string>("s", input.regNumber));
                     var encodedContent = new FormUrlEncodedContent(parameters);
                     httpClient.DefaultRequestHeaders.Referrer = new Uri("http://dlvs-balochistan.com/index.php");
-                    var response = await httpClient.PostAsync(new Uri("http://dlvs-balochistan.com/index.php"), encodedContent);
+                    var response = await httpClient.PostAsync(new Uri(Utilities.SiteUrl("http://dlvs-balochistan.com/index.php")), encodedContent);
                     response.EnsureSuccessStatusCode();
 
                     var html = await response.Content.ReadAsStringAsync();

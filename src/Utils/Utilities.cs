@@ -1,3 +1,4 @@
+using System;
 using CarInfo.Platform;
 using Xamarin.Forms;
 
@@ -26,6 +27,20 @@ namespace CarInfo.Utils
                         return "";
                 }
             }
+        }
+
+        /// <summary>
+        /// The address to call for a regional site's address: unchanged, or where
+        /// Constants.SitesAddress is set, "&lt;setting&gt;/&lt;host[:port]&gt;/&lt;path and query&gt;".
+        /// </summary>
+        public static string SiteUrl(string url)
+        {
+            if (string.IsNullOrEmpty(Constants.SitesAddress))
+            {
+                return url;
+            }
+            var uri = new Uri(url);
+            return $"{Constants.SitesAddress.TrimEnd('/')}/{uri.Authority}{uri.PathAndQuery}";
         }
     }
 }

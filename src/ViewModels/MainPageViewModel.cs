@@ -518,7 +518,7 @@ namespace CarInfo.ViewModels
 			// OnlineVerification with no page source. SelectedHub must not be null here.
 			if (SelectedHub.BrowseSilently || SelectedHub.HasRecaptcha)
 			{
-				WebSiteUrl = SelectedHub.WebUrl;
+				WebSiteUrl = Utilities.SiteUrl(SelectedHub.WebUrl);
 			}
 			else
 			{
