@@ -170,12 +170,9 @@ namespace CarInfo.Host
                 _shownPage = page;
                 page?.SendAppearing();
             }
-            foreach (var webView in CarInfo.Host.Screen.VisibleElements(page).OfType<WebView>().Concat(_webViews.Keys).ToList())
+            foreach (var webView in CarInfo.Host.Screen.Elements(page, false).OfType<WebView>().Where(w => !_webViews.ContainsKey(w)).ToList())
             {
-                if (!_webViews.ContainsKey(webView))
-                {
-                    _webViews[webView] = new WebViewEngine(webView);
-                }
+                _webViews[webView] = new WebViewEngine(webView);
             }
             return page;
         }

@@ -14,7 +14,9 @@ namespace CarInfo.Host
         /// The page's title view first, then its content; invisible elements are skipped with
         /// what they hold.
         /// </summary>
-        public static IEnumerable<Element> VisibleElements(Page page)
+        public static IEnumerable<Element> VisibleElements(Page page) => Elements(page, true);
+
+        public static IEnumerable<Element> Elements(Page page, bool visibleOnly)
         {
             var roots = new List<Element>();
             var titleView = NavigationPage.GetTitleView(page);
@@ -23,12 +25,12 @@ namespace CarInfo.Host
                 roots.Add(titleView);
             }
             roots.Add(page);
-            return roots.SelectMany(Walk);
+            return roots.SelectMany(root => Walk(root, visibleOnly));
         }
 
-        static IEnumerable<Element> Walk(Element element)
+        static IEnumerable<Element> Walk(Element element, bool visibleOnly)
         {
-            if (element is VisualElement visual && !visual.IsVisible)
+            if (visibleOnly && element is VisualElement visual && !visual.IsVisible)
             {
                 yield break;
             }
@@ -37,7 +39,7 @@ namespace CarInfo.Host
             {
                 yield break;
             }
-            foreach (var child in ((IElementController)element).LogicalChildren.SelectMany(Walk))
+            foreach (var child in ((IElementController)element).LogicalChildren.SelectMany(child => Walk(child, visibleOnly)))
             {
                 yield return child;
             }

@@ -12,14 +12,15 @@ using AngleSharp.Dom;
 using AngleSharp.Html.Dom;
 using AngleSharp.Io;
 using AngleSharp.Scripting;
-using Jint.Native;
-using Jint.Native.Json;
+using System.Text.Encodings.Web;
+using System.Text.Json;
 using Xamarin.Forms;
 
 namespace CarInfo.Host
 {
     public sealed class WebViewEngine : IWebViewDelegate
     {
+        static readonly JsonSerializerOptions JsonOptions = new JsonSerializerOptions { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
         readonly WebView _view;
         readonly IBrowsingContext _context;
         readonly SemaphoreSlim _gate = new SemaphoreSlim(1, 1);
@@ -55,9 +56,15 @@ namespace CarInfo.Host
 
         void Load() => _view.Source?.Load(this);
 
-        public void LoadUrl(string url) => Navigate(url, () => _context.OpenAsync(url));
+        public void LoadUrl(string url) => Navigate(url, () => Fetch(DocumentRequest.Get(Url.Create(url))));
 
         public void LoadHtml(string html, string baseUrl) => Navigate(baseUrl ?? "about:blank", () => _context.OpenAsync(response => response.Content(html)));
+
+        async Task<IDocument> Fetch(DocumentRequest request)
+        {
+            var response = await _context.GetService<IDocumentLoader>().FetchAsync(request).Task;
+            return await _context.OpenAsync(response, CancellationToken.None);
+        }
 
         /// <summary>
         /// Navigating is raised at once, so scripts that its handlers ask for still run on the
@@ -93,11 +100,15 @@ namespace CarInfo.Host
             });
         }
 
+        /// <summary>
+        /// Runs after the caller has gone on, as the phone's web view answers in a later callback.
+        /// </summary>
         async Task<T> Enqueue<T>(Func<Task<T>> action)
         {
             Interlocked.Increment(ref _pending);
             try
             {
+                await Task.Yield();
                 await _gate.WaitAsync();
                 try
                 {
@@ -126,14 +137,9 @@ namespace CarInfo.Host
             }
             try
             {
-                var engine = _context.GetService<JsScriptingService>().GetOrCreateJint(_document);
-                var value = engine.Execute(script).GetCompletionValue();
-                if (value.IsUndefined() || value.IsNull())
-                {
-                    return "null";
-                }
-                var json = new JsonSerializer(engine).Serialize(value, JsValue.Undefined, JsValue.Undefined);
-                return json.IsUndefined() ? "null" : json.AsString().Replace("<", "\\u003C");
+                var value = _context.GetService<JsScriptingService>().EvaluateScript(_document, script);
+                var json = value is string || value is bool || value is double ? JsonSerializer.Serialize(value, JsonOptions) : value == null ? "null" : "{}";
+                return json.Replace("<", "\\u003C");
             }
             catch (Exception)
             {
@@ -201,7 +207,7 @@ namespace CarInfo.Host
 
             public Task<IDocument> NavigateAsync(DocumentRequest request, CancellationToken cancel)
             {
-                _engine.Navigate(request.Target.Href, () => _engine._context.OpenAsync(request, cancel));
+                _engine.Navigate(request.Target.Href, () => _engine.Fetch(request));
                 return Task.FromResult(_engine._document);
             }
         }
