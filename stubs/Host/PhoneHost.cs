@@ -6,6 +6,7 @@ using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using CarInfo.Platform;
@@ -17,6 +18,7 @@ namespace CarInfo.Host
 {
     public sealed class PhoneHost : IDisposable
     {
+        static readonly PropertyInfo PlatformEnabled = typeof(VisualElement).GetProperty("IsPlatformEnabled", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
         readonly TextWriter _output;
         readonly MainLoop _loop;
         readonly Dictionary<WebView, WebViewEngine> _webViews = new();
@@ -158,14 +160,17 @@ namespace CarInfo.Host
         }
 
         /// <summary>
-        /// Finds the shown page, sends Appearing and Disappearing when it changes, and gives each
-        /// web view on it an engine.
+        /// Finds the shown page, marks it platform-enabled (as a renderer does, which lets it show
+        /// alerts), sends Appearing and Disappearing when it changes, and gives each web view on it
+        /// an engine.
         /// </summary>
         Page ShowPage()
         {
             var page = App.MainPage is NavigationPage navigation ? navigation.CurrentPage : App.MainPage;
             if (page != _shownPage)
             {
+                PlatformEnabled.SetValue(App.MainPage, true);
+                PlatformEnabled.SetValue(page, true);
                 _shownPage?.SendDisappearing();
                 _shownPage = page;
                 page?.SendAppearing();
