@@ -79,7 +79,7 @@ namespace CarInfo.Host
             {
                 return;
             }
-            Enqueue(async () =>
+            _ = Enqueue(async () =>
             {
                 var result = WebNavigationResult.Success;
                 try
