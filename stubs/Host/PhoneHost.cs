@@ -28,7 +28,7 @@ namespace CarInfo.Host
         PhoneHost(TextWriter output, string dataFolder)
         {
             _output = TextWriter.Synchronized(output);
-            _loop = new MainLoop(ex => _output.WriteLine($"Error: {ex.GetType().Name}: {ex.Message}"));
+            _loop = new MainLoop(PrintError);
             _loop.Invoke(() =>
             {
                 Device.PlatformServices = new PlatformServices(_loop);
@@ -87,10 +87,12 @@ namespace CarInfo.Host
             }
             catch (Exception ex)
             {
-                _output.WriteLine($"Error: {ex.GetType().Name}: {ex.Message}");
+                PrintError(ex);
             }
             return WaitForScreen();
         }
+
+        void PrintError(Exception ex) => _output.WriteLine($"Error: {ex.GetType().Name}: {ex.Message}");
 
         void Act(string verb, string argument)
         {
@@ -118,7 +120,7 @@ namespace CarInfo.Host
                     break;
                 case "web":
                     var webView = elements.OfType<WebView>().FirstOrDefault() ?? throw new ArgumentException("No web view is shown");
-                    _ = _webViews[webView].Touch(argument);
+                    _ = _webViews[webView].EvaluateAsync(argument);
                     break;
                 default:
                     throw new ArgumentException($"Unknown command '{verb}' (pick, type, date, tap, back, answer, web)");

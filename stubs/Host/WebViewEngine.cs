@@ -38,7 +38,7 @@ namespace CarInfo.Host
             _context = BrowsingContext.New(config);
 
             var controller = (IWebViewController)view;
-            controller.EvaluateJavaScriptRequested += script => Enqueue(() => Task.FromResult(Evaluate(script)));
+            controller.EvaluateJavaScriptRequested += EvaluateAsync;
             controller.ReloadRequested += (s, e) => Load();
             view.PropertyChanged += (s, e) =>
             {
@@ -49,8 +49,6 @@ namespace CarInfo.Host
             };
             Load();
         }
-
-        public WebView View => _view;
 
         public bool IsIdle => Volatile.Read(ref _pending) == 0;
 
@@ -148,9 +146,9 @@ namespace CarInfo.Host
         }
 
         /// <summary>
-        /// The user's own touch on the page: runs the script, and answers as Evaluate does.
+        /// Runs the script in its turn, for the app and for the user's own touch on the page.
         /// </summary>
-        public Task<string> Touch(string script) => Enqueue(() => Task.FromResult(Evaluate(script)));
+        public Task<string> EvaluateAsync(string script) => Enqueue(() => Task.FromResult(Evaluate(script)));
 
         public string Describe()
         {
