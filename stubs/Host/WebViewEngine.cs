@@ -56,7 +56,11 @@ namespace CarInfo.Host
 
         public void LoadUrl(string url) => Navigate(url, () => Fetch(DocumentRequest.Get(Url.Create(url))));
 
-        public void LoadHtml(string html, string baseUrl) => Navigate(baseUrl ?? "about:blank", () => _context.OpenAsync(response => response.Content(html)));
+        /// <summary>
+        /// HTML with no base URL raises neither Navigating nor Navigated, as on Android, where it
+        /// loads under file:///android_asset/.
+        /// </summary>
+        public void LoadHtml(string html, string baseUrl) => Navigate(baseUrl, () => _context.OpenAsync(response => response.Content(html)));
 
         async Task<IDocument> Fetch(DocumentRequest request)
         {
@@ -72,7 +76,10 @@ namespace CarInfo.Host
         {
             var controller = (IWebViewController)_view;
             var navigating = new WebNavigatingEventArgs(WebNavigationEvent.NewPage, _view.Source, url);
-            controller.SendNavigating(navigating);
+            if (url != null)
+            {
+                controller.SendNavigating(navigating);
+            }
             if (navigating.Cancel)
             {
                 return;
@@ -93,7 +100,10 @@ namespace CarInfo.Host
                 {
                     result = WebNavigationResult.Failure;
                 }
-                controller.SendNavigated(new WebNavigatedEventArgs(WebNavigationEvent.NewPage, _view.Source, url, result));
+                if (url != null)
+                {
+                    controller.SendNavigated(new WebNavigatedEventArgs(WebNavigationEvent.NewPage, _view.Source, url, result));
+                }
                 return (string)null;
             });
         }
@@ -170,7 +180,7 @@ namespace CarInfo.Host
                 switch (field)
                 {
                     case IHtmlInputElement input when input.Type == "submit" || input.Type == "button":
-                        text.AppendLine($"  | [button {input.Value}]");
+                        text.AppendLine($"  | [button {name}: {input.Value}]");
                         break;
                     case IHtmlInputElement input when input.Type == "checkbox" || input.Type == "radio":
                         text.AppendLine($"  | {input.Type} {name} = {input.Value} {(input.IsChecked ? "(checked)" : "(not checked)")}");

@@ -83,11 +83,27 @@ namespace CarInfo.Tests
         }
 
         [Fact]
+        public void SindhLicencePageClosedWithXOpensAgainOnGo()
+        {
+            using var app = new AppSession();
+            var screen = app.Do("pick Driving License", "pick Sindh", "type 4210112345671", "tap GO", Tick, "tap X");
+            Assert.DoesNotContain("web view:", screen);
+            Assert.Contains("  [entry: 4210112345671]\n  [GO]\n", screen);
+
+            screen = app.Do("tap GO");
+            Assert.Contains("| text inputcnic = 42101-1234567-1", screen);
+
+            screen = app.Do(Tick, Search);
+            Assert.Contains("    Licence No | KHI-778899\n", screen);
+        }
+
+        [Fact]
         public void KpkLicenceReadsTheAnswerOrSaysNoRecord()
         {
             using var app = new AppSession();
             var screen = app.Do("pick Driving License", "pick KPK", "type 1730112345671", "tap GO");
             Assert.Contains("| text ContentPlaceHolder1_searchTXT = 1730112345671", screen);
+            Assert.Contains("| [button ContentPlaceHolder1_searchBTN: Search]", screen);
 
             screen = app.Do(Tick, "web document.getElementById('ContentPlaceHolder1_searchBTN').click()");
             Assert.Contains("# Driving License Information\n    Licence No | PSH-556677\n    Father Name | GUL KHAN\n", screen);
