@@ -37,6 +37,7 @@ namespace CarInfo.Host
                 DependencyService.RegisterSingleton<INativeHelper>(new NativeHelper());
                 DependencyService.RegisterSingleton<IShare>(new Share(_output));
                 DependencyService.RegisterSingleton<IStoreReview>(new StoreReview(_output));
+                Xamarin.Essentials.Launcher.Output = _output;
                 MessagingCenter.Subscribe<Page, AlertArguments>(this, "Xamarin.SendAlert", (page, alert) =>
                 {
                     _alert = alert;

@@ -34,7 +34,7 @@ namespace CarInfo.Tests
             Assert.Contains("- AngleSharp\n", screen);
 
             screen = app.Do("tap www.appmaker.example");
-            Assert.Contains("Error: NotImplementedInReferenceAssemblyException", app.Output.ToString());
+            Assert.Contains("== Open: http://www.appmaker.example/\n", app.Output.ToString());
             Assert.StartsWith("---- About Us\n", screen);
 
             screen = app.Do("back");
