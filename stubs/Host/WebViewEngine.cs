@@ -70,19 +70,19 @@ namespace CarInfo.Host
 
         /// <summary>
         /// Navigating is raised at once, so scripts that its handlers ask for still run on the
-        /// current page; the load waits its turn behind them.
+        /// current page; the load waits its turn behind them. With no url, neither event is raised.
         /// </summary>
         void Navigate(string url, Func<Task<IDocument>> open)
         {
             var controller = (IWebViewController)_view;
-            var navigating = new WebNavigatingEventArgs(WebNavigationEvent.NewPage, _view.Source, url);
             if (url != null)
             {
+                var navigating = new WebNavigatingEventArgs(WebNavigationEvent.NewPage, _view.Source, url);
                 controller.SendNavigating(navigating);
-            }
-            if (navigating.Cancel)
-            {
-                return;
+                if (navigating.Cancel)
+                {
+                    return;
+                }
             }
             _ = Enqueue(async () =>
             {
@@ -164,7 +164,7 @@ namespace CarInfo.Host
         {
             var text = new StringBuilder();
             var document = _document;
-            if (document == null || document.Url == "about:blank")
+            if (document == null)
             {
                 return "";
             }
