@@ -136,8 +136,13 @@ namespace CarInfo.Host
         {
             lock (Serializer)
             {
-                using var stream = File.Create(_path);
-                Serializer.WriteObject(stream, new Dictionary<string, object>(properties));
+                // Written beside it and moved into place, so a reader never meets a half-written file.
+                var written = _path + ".new";
+                using (var stream = File.Create(written))
+                {
+                    Serializer.WriteObject(stream, new Dictionary<string, object>(properties));
+                }
+                File.Move(written, _path, true);
             }
             return Task.CompletedTask;
         }
