@@ -183,7 +183,7 @@ namespace CarInfo.Utils
 
                         var uriBuilder = new UriBuilder("https://www.excise.gos.pk/vehicle/vehicle_search");
                         uriBuilder.Query = string.Format("_SITE_TOKEN={0}&reg_no={1}&wheelers_type={2}", tokenInput.Value,input.regNumber, Convert.ToInt32(input.wheeler.Type));
-                        HttpContent httpContent = new StringContent(string.Format("_SITE_TOKEN={0}&reg_no={1}&wheelers_type={2}", tokenInput.Value, input.regNumber, Convert.ToInt32(input.wheeler.Type)));
+                        HttpContent httpContent = new FormUrlEncodedContent(new[] { new KeyValuePair<string, string>("_SITE_TOKEN", tokenInput.Value), new KeyValuePair<string, string>("reg_no", input.regNumber), new KeyValuePair<string, string>("wheelers_type", Convert.ToInt32(input.wheeler.Type).ToString()) });
                         var requestString = uriBuilder.ToString();
                         httpClient.DefaultRequestHeaders.Referrer= new Uri("https://www.excise.gos.pk/vehicle/vehicle_view");
                         var response = await httpClient.PostAsync(new Uri(Utilities.SiteUrl("https://www.excise.gos.pk/vehicle/vehicle_search")), httpContent);
@@ -710,7 +710,7 @@ namespace CarInfo.Utils
                 using (var httpClient = new HttpClient(handler))
                 {
                     HttpResponseMessage response = null;
-                    if (Regex.IsMatch(input.regNumber, @"^[A-Za-z]{2}[0-9]{2}\z"))
+                    if (Regex.IsMatch(input.regNumber, @"^[A-Za-z]{2}[0-9]{7}\z"))
                     {
                         var parameters = new List<KeyValuePair<string, string>>();
                         parameters.Add(new KeyValuePair<string, string>("pass", input.regNumber));

@@ -15,7 +15,6 @@ using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.AspNetCore.Http;
-using Microsoft.AspNetCore.WebUtilities;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 
@@ -106,16 +105,19 @@ namespace CarInfo.Sites
             _app.MapPost("/transport.kpdata.gov.pk/", async (HttpRequest request) => KpkLicence(await Pairs(request)));
             _app.MapPost("/dlvs-balochistan.com/index.php", async (HttpRequest request) => LicenceTable("balochistanLicences", (await Pairs(request)).GetValueOrDefault("s")));
             _app.MapPost("/ict.islamabadpolice.gov.pk:8081/veri/result.php", async (HttpRequest request) => LicenceTable("islamabadLicences", (await Pairs(request)).GetValueOrDefault("cnic")));
-            _app.MapPost("/ict.islamabadpolice.gov.pk:8081/veri/result_pasport.php", async (HttpRequest request) => LicenceTable("islamabadLicences", (await Pairs(request)).GetValueOrDefault("pass")));
+            _app.MapPost("/ict.islamabadpolice.gov.pk:8081/veri/result_pasport.php", async (HttpRequest request) => LicenceTable("islamabadPassportLicences", (await Pairs(request)).GetValueOrDefault("pass")));
         }
 
         /// <summary>
-        /// The posted pairs, form-encoded or as a plain-text body of the same pairs.
+        /// The posted form's fields, as a server reads them: none unless the body is a form.
         /// </summary>
         static async Task<Dictionary<string, string>> Pairs(HttpRequest request)
         {
-            using var reader = new StreamReader(request.Body, Encoding.UTF8);
-            return QueryHelpers.ParseQuery(await reader.ReadToEndAsync()).ToDictionary(p => p.Key, p => p.Value.ToString());
+            if (!request.HasFormContentType)
+            {
+                return new Dictionary<string, string>();
+            }
+            return (await request.ReadFormAsync()).ToDictionary(p => p.Key, p => p.Value.ToString());
         }
 
         Record Find(string records, string number, Func<Record, bool> also = null)

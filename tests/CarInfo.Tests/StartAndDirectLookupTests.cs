@@ -102,8 +102,8 @@ namespace CarInfo.Tests
             Assert.Contains("    Licence No | ICT-445566\n", screen);
             Assert.Contains("(image)", screen);
 
-            screen = app.Do("type ab12", "tap GO");
-            Assert.Contains("    Passport No | AB12\n", screen);
+            screen = app.Do("type ab1234567", "tap GO");
+            Assert.Contains("    Passport No | AB1234567\n", screen);
             Assert.DoesNotContain("ICT-445566", screen);
         }
 
