@@ -14,7 +14,7 @@ namespace CarInfo.Converters
 
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
         {
-            return (bool)value;
+            return !(bool)value;
         }
     }
 }

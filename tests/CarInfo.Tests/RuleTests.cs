@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using CarInfo.Converters;
 using CarInfo.Extensions;
 using CarInfo.Models;
 using CarInfo.Utils;
@@ -67,6 +68,14 @@ namespace CarInfo.Tests
         {
             Assert.Equal("Owner Name: Ali Khan", "\\n   Owner Name:\\t\\tAli        Khan  \\n".RemoveExtraWhiteSpaces());
             Assert.Null(((string)null).RemoveExtraWhiteSpaces());
+        }
+
+        [Fact]
+        public void InvertBoolInvertsBothWays()
+        {
+            var converter = new InvertBoolConverter();
+            Assert.Equal(false, converter.Convert(true, typeof(bool), null, null));
+            Assert.Equal(true, converter.ConvertBack(false, typeof(bool), null, null));
         }
 
         static Task<System.Tuple<string, IEnumerable<Section>>> Read(VerificationType mode, TerritoryRegion region, string html, string number = "X-1")
