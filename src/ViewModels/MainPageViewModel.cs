@@ -427,8 +427,8 @@ namespace CarInfo.ViewModels
 					}
 					HtmlContent = HtmlContent.Replace(@"\\", @"\");
 					HtmlContent = HtmlContent.Replace(@"\u003C", "<");
-					HtmlContent = HtmlContent.Replace(@"\", @"");
 					HtmlContent = HtmlContent.Replace(@"\n", @"");
+					HtmlContent = HtmlContent.Replace(@"\", @"");
 
 					await ProcessDetailInfo(HtmlContent);
 				}
@@ -734,7 +734,7 @@ namespace CarInfo.ViewModels
 			await webView.EvaluateJavaScriptAsync("document.getElementsByClassName('sub-page-banner')[0].style.display = 'none';");
 			await webView.EvaluateJavaScriptAsync("document.getElementsByClassName('page-header--section text-center')[0].style.display = 'none';");
 			await webView.EvaluateJavaScriptAsync("document.getElementsByClassName('footer-black')[0].style.display = 'none';");
-			await webView.EvaluateJavaScriptAsync("document.getElementsById('grd-data').style.display = 'none';");
+			await webView.EvaluateJavaScriptAsync("document.getElementById('grd-data').style.display = 'none';");
 			await webView.EvaluateJavaScriptAsync("document.getElementsByTagName('h2')[0].style.display  = 'none';");
 			await webView.EvaluateJavaScriptAsync("document.getElementsByTagName('p')[0].style.display  = 'none';");
 			await webView.EvaluateJavaScriptAsync("var x = document.getElementsByTagName('label'); for (var i = 0; i < x.length; i++) { x[i].style.display  = 'none';}");

@@ -1,3 +1,4 @@
+using System.Linq;
 using CarInfo.Effects;
 using Prism;
 using Prism.Navigation;
@@ -17,7 +18,10 @@ namespace CarInfo.Views
         {
             base.OnAppearing();
             StatusBarEffect.SetBackgroundColor((Color)((Application)PrismApplicationBase.Current).Resources["ThemeColor"]);
-            Effects.Add(new StatusBarEffect());
+            if (!Effects.OfType<StatusBarEffect>().Any())
+            {
+                Effects.Add(new StatusBarEffect());
+            }
         }
     }
 }
