@@ -253,10 +253,8 @@ namespace CarInfo.ViewModels
 			SelectedHub = VehicleHubs.FirstOrDefault();
 
 			Wheelers = new ObservableCollection<Wheeler>();
-			// The Replace turns the enum name into display text, e.g. "FourWheelers" becomes "Four
-			// Wheelers".
-			Wheelers.Add(new Wheeler { Type = WheelerType.FourWheelers, Name = nameof(WheelerType.FourWheelers).Replace(nameof(WheelerType.FourWheelers), "Four Wheelers") });
-			Wheelers.Add(new Wheeler { Type = WheelerType.TwoWheelers, Name = nameof(WheelerType.TwoWheelers).Replace(nameof(WheelerType.TwoWheelers), "Two Wheelers") });
+			Wheelers.Add(new Wheeler { Type = WheelerType.FourWheelers, Name = "Four Wheelers" });
+			Wheelers.Add(new Wheeler { Type = WheelerType.TwoWheelers, Name = "Two Wheelers" });
 			SelectedWheeler = Wheelers.FirstOrDefault();
 
 			Districts = new ObservableCollection<District>();
@@ -317,7 +315,7 @@ namespace CarInfo.ViewModels
 					var iShare = DependencyService.Get<IShare>();
 
 					string subject = $"{nativeHelper.GetAppName()} Application";
-					string text = $"";
+					string text = string.Empty;
 					if(HasDetailInfo)
 					{
 						for(int secIndex = 0; secIndex < DetailInfoSections.Count; secIndex++)
