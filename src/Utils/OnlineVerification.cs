@@ -181,10 +181,7 @@ namespace CarInfo.Utils
                     using (var httpClient = new HttpClient())
                     {
 
-                        var uriBuilder = new UriBuilder("https://www.excise.gos.pk/vehicle/vehicle_search");
-                        uriBuilder.Query = string.Format("_SITE_TOKEN={0}&reg_no={1}&wheelers_type={2}", tokenInput.Value,input.regNumber, Convert.ToInt32(input.wheeler.Type));
                         HttpContent httpContent = new FormUrlEncodedContent(new[] { new KeyValuePair<string, string>("_SITE_TOKEN", tokenInput.Value), new KeyValuePair<string, string>("reg_no", input.regNumber), new KeyValuePair<string, string>("wheelers_type", Convert.ToInt32(input.wheeler.Type).ToString()) });
-                        var requestString = uriBuilder.ToString();
                         httpClient.DefaultRequestHeaders.Referrer= new Uri("https://www.excise.gos.pk/vehicle/vehicle_view");
                         var response = await httpClient.PostAsync(new Uri(Utilities.SiteUrl("https://www.excise.gos.pk/vehicle/vehicle_search")), httpContent);
                         response.EnsureSuccessStatusCode();
@@ -540,8 +537,7 @@ namespace CarInfo.Utils
                 var config = Configuration.Default.WithDefaultLoader();
                 var address = Utilities.SiteUrl("https://dlims.punjab.gov.pk/verify/");
                 var doc = await BrowsingContext.New(config).OpenAsync(address);
-                var cellSelector = "form";
-                var form = doc.GetElementsByTagName(cellSelector)[0] as IHtmlFormElement;
+                var form = doc.GetElementsByTagName("form")[0] as IHtmlFormElement;
                 var nameInput = doc.GetElementsByName("verifybynumber").First() as IHtmlInputElement;
                 nameInput.Value = input.regNumber;
                 document = await form.SubmitAsync();
