@@ -17,7 +17,7 @@ namespace CarInfo.Views
         protected override void OnAppearing()
         {
             base.OnAppearing();
-            StatusBarEffect.SetBackgroundColor((Color)((Application)PrismApplicationBase.Current).Resources["ThemeColor"]);
+            StatusBarEffect.SetBackgroundColor((Color)PrismApplicationBase.Current.Resources["ThemeColor"]);
             if (!Effects.OfType<StatusBarEffect>().Any())
             {
                 Effects.Add(new StatusBarEffect());
